@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FenmeFen_Contracts;
+using FenmeFen.Contracts;
 
 namespace WeldaTor;
 
