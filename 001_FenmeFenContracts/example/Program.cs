@@ -9,6 +9,7 @@ var chain = new BeaconChain
     Key = "orders", Subscription = "sub-1", Domain = "sales", RetentionClass = "standard",
     Generation = 1, Store = "primary", GenesisAt = BeaconJson.Instant(at),
 };
+// A sample hash in the canonical upper-case hex spelling; the library itself hashes nothing.
 const string exitHash = "5E884898DA28047151D0E56F8DC6292773603D0D6AABBDD62A11EF721D1542D8";
 
 Console.WriteLine("BeaconChainId.For       : " + BeaconChainId.For(chain.Key));
