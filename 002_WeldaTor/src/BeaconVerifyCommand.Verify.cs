@@ -122,19 +122,22 @@ internal static partial class BeaconVerifyCommand
     /// </summary>
     private static void Read(BeaconVerifier verifier, byte[] bytes)
     {
-        Stream stream = new MemoryStream(bytes);
         if (bytes is [0x1F, 0x8B, ..])
         {
-            stream = new GZipStream(stream, CompressionMode.Decompress);
+            using var gzip = new GZipStream(new MemoryStream(bytes), CompressionMode.Decompress);
+            using var plain = new MemoryStream();
+            gzip.CopyTo(plain);
+            bytes = plain.ToArray();
         }
-        string text;
-        using (var reader = new StreamReader(stream, Encoding.UTF8))
+        ReadOnlySpan<byte> data = bytes;
+        if (data.StartsWith(Encoding.UTF8.Preamble))
         {
-            text = reader.ReadToEnd();
+            data = data[Encoding.UTF8.Preamble.Length..];
         }
 
-        if (!text.TrimStart().StartsWith('{') && !text.TrimStart().StartsWith('[')
-            && Csv(text) is [var header, ..] rows && header.IndexOf("Event") is var column and >= 0)
+        // Only text that does not open a JSON object or array is tried as CSV.
+        if (data.TrimStart(" \t\r\n"u8) is not [(byte)'{' or (byte)'[', ..]
+            && Csv(Encoding.UTF8.GetString(data)) is [var header, ..] rows && header.IndexOf("Event") is var column and >= 0)
         {
             foreach (var row in rows.Skip(1).Where(r => r is not [""]))
             {
@@ -150,7 +153,7 @@ internal static partial class BeaconVerifyCommand
             return;
         }
 
-        var json = new Utf8JsonReader(Encoding.UTF8.GetBytes(text), new JsonReaderOptions { AllowMultipleValues = true });
+        var json = new Utf8JsonReader(data, new JsonReaderOptions { AllowMultipleValues = true });
         while (json.Read())
         {
             using var document = JsonDocument.ParseValue(ref json);

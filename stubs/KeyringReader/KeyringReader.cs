@@ -63,9 +63,8 @@ public static class KeyringReader
 
         if (file.Root is not { } signer)
         {
-            return root is null
-                ? new(KeyringTrust.Unattested, count, null, null, "aucune racine ne signe la liste des clés")
-                : new(KeyringTrust.NotSealed, count, null, null, "aucune racine ne signe la liste des clés");
+            var trust = root is null ? KeyringTrust.Unattested : KeyringTrust.NotSealed;
+            return new(trust, count, null, null, "aucune racine ne signe la liste des clés");
         }
 
         // The root signs one line "kid|algorithm|public_key" per key, in file order.
