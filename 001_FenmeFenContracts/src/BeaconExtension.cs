@@ -16,7 +16,7 @@ public sealed record BeaconExtension
     /// Caller-supplied action code.
     /// </summary>
     [JsonPropertyName("action_code")]
-    public string ActionCode { get; init; }
+    public string? ActionCode { get; init; }
 
     /// <summary>
     /// Caller result of the recorded action.
@@ -29,7 +29,7 @@ public sealed record BeaconExtension
     /// Reflects when the event occurred in the real world.
     /// </summary>
     [JsonPropertyName("occurred_time")]
-    public string OccurredTime { get; init; }
+    public string? OccurredTime { get; init; }
 
     /// <summary>
     /// Storage layer timestamp.
