@@ -560,10 +560,10 @@ internal sealed partial class BeaconVerifier
 
         // Proof values are ordered, so Min keeps the weaker of marker and seal. Example: a Sealed
         // marker under an Unverifiable seal rates the cut Unverifiable.
-        var householdProof = seal is null ? Proof.ChainOnly : (Proof)Math.Min((int)proof, (int)seal.Proof);
+        var cutProof = seal is null ? Proof.ChainOnly : (Proof)Math.Min((int)proof, (int)seal.Proof);
         var reason = Str($"coupe : {cut.EventsRemoved} événement(s) purgé(s) ({cut.CategoryKey} {cut.RuleVersion}) — marqueur : {detail} ; sceau de coupe {Short(cut.Seal.SealId)} : {seal?.Detail ?? "absent"}");
         // Any break raised by this cut's checks overrides the proof label.
-        var status = c.BrokenCount > broken ? Broken : Label(householdProof);
+        var status = c.BrokenCount > broken ? Broken : Label(cutProof);
         return new RangeVerdict(cut.FirstSequence, through, status, reason);
     }
 
