@@ -18,7 +18,7 @@ public sealed record BeaconMetadata
     /// Optional OCSF schema version (e.g., '1.5.0'). Defaults to 1.5.0 if omitted.
     /// </summary>
     [JsonPropertyName("version")]
-    public string? Version { get; init; } = "1.5.0";
+    public string? Version { get; init; } = BeaconJson.OcsfVersion;
 
     /// <summary>
     /// If the key is omitted, the shared EvvaRo instance is kept.
@@ -39,5 +39,5 @@ public sealed record BeaconMetadata
     /// OCSF profile URIs this row conforms to. Beacon uses 'evvaro_integrity/v1'.
     /// </summary>
     [JsonPropertyName("profiles")]
-    public IReadOnlyList<string>? Profiles { get; init; } = ["evvaro_integrity/v1"];
+    public IReadOnlyList<string>? Profiles { get; init; } = [BeaconJson.IntegrityProfile];
 }

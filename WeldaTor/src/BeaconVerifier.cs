@@ -293,9 +293,9 @@ internal sealed partial class BeaconVerifier
         var incomplete = !chains.TrueForAll(c => c.Complete) || global.Any(f => f.Kind == FindingKind.Incomplete) || chains.SelectMany(c => c.Findings).Any(f => f.Kind == FindingKind.Incomplete);
 
         // Broken takes precedence over incomplete. Exit codes: 1 broken, 0 sealed, 3 incomplete.
-        var (code, status) = hostile ? (1, Broken)
-            : !incomplete ? (0, Sealed)
-            : (3, "PREUVE INCOMPLÈTE");
+        var (code, status) = hostile ? (BeaconVerifyCommand.Broken, Broken)
+            : !incomplete ? (BeaconVerifyCommand.Sealed, Sealed)
+            : (BeaconVerifyCommand.Incomplete, "PREUVE INCOMPLÈTE");
 
         return new BeaconReport(
             at,
