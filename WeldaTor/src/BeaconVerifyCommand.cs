@@ -1,9 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using FenmeFen.Contracts;
 
 namespace WeldaTor;
 
@@ -58,7 +54,7 @@ internal static partial class BeaconVerifyCommand
 
         // Help anywhere in the arguments wins over everything else, even with other arguments
         // present, and counts as success.
-        if (Array.Exists(args, static a => a is "--help" or "-h" or "/?") is true)
+        if (Array.Exists(args, static a => a is "--help" or "-h" or "/?"))
         {
             output.WriteLine(Help);
             return Sealed;

@@ -1,5 +1,3 @@
-using FenmeFen.Contracts;
-
 namespace WeldaTor.Tests;
 
 /// <summary>Link hashes, seal and purge-marker signatures, and how far the keyring is trusted.</summary>
